@@ -1,0 +1,10 @@
+namespace RunThat.Engine;
+
+/// <summary>
+/// How a script run connects to its database.
+/// </summary>
+public enum ConnectionMode
+{
+    Plain,
+    EfCore,
+}
