@@ -2,8 +2,6 @@ using System.Collections.Generic;
 
 namespace RunThat.Database
 {
-    public enum DbObjectKind { Table, View }
-
     public sealed record ColumnInfo(
         string Name,
         string Type,

@@ -141,7 +141,7 @@ internal static class DbCommands
                     Console.WriteLine($"note: {scriptName} has no #:connection {name} line yet. Add " +
                         $"`#:connection {name} efcore`.");
                 }
-                else if (parsed.ModeOf(name) != ConnectionMode.Typed)
+                else if (parsed.ModeOf(name) != ConnectionMode.EfCore)
                 {
                     Console.WriteLine($"note: {scriptName} uses {name} as a plain connection. Add efcore to its " +
                         $"line (`#:connection {name} efcore`) to get Db.{TypedConnections.IdentifierFor(name)}.CreateContext().");

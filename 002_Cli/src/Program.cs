@@ -185,7 +185,7 @@ internal class Program
                     }
                     if (rest.Count != 1) return Fail("import needs exactly one .linq file, for example: runthat import report.linq");
 
-                    var result = engine.Import(rest[0], new ImportOptions(output, pins, force, ResolveVersions: !noLock));
+                    var result = engine.Import(rest[0], new ImportOptions(output, pins, force, Lock: !noLock));
                     // The import itself succeeded when we get here. A failed version lock still
                     // turns the exit code into 1.
                     return result.LockError is null ? 0 : 1;

@@ -66,7 +66,7 @@ public sealed class ReadTools
         CancellationToken cancellationToken)
         => _runner.Invoke("read_script", path, () =>
         {
-            var full = _runner.Folders.Resolve(path, mustExist: true, extensions: ".cs");
+            var full = _runner.Folders.Resolve(path, mustExist: true, extension: ".cs");
             // The hash is taken over the raw bytes, not the decoded text, so it matches what
             // save_script compares against even when the file has a BOM or odd line endings.
             var bytes = File.ReadAllBytes(full);
@@ -109,10 +109,10 @@ public sealed class ReadTools
         CancellationToken cancellationToken = default)
         => _runner.Invoke("check_script", path, () =>
         {
-            var full = _runner.Folders.Resolve(path, mustExist: true, extensions: ".cs");
+            var full = _runner.Folders.Resolve(path, mustExist: true, extension: ".cs");
             // Null source means a plain check; otherwise the copy is also compared with this
             // source.
-            var sourceFull = source is null ? null : _runner.Folders.Resolve(source, mustExist: true, extensions: ".cs");
+            var sourceFull = source is null ? null : _runner.Folders.Resolve(source, mustExist: true, extension: ".cs");
             // The engine reports each step to this writer, and the collected text is the tool
             // result.
             var output = new StringWriter();
@@ -160,7 +160,7 @@ public sealed class ReadTools
         => _runner.Invoke("which_feed", script + " " + id, () =>
         {
             // Output goes to TextWriter.Null because only the returned result is shown.
-            var result = _runner.Engine(TextWriter.Null).WhichSource(_runner.Folders.Resolve(script, mustExist: true, extensions: ".cs"), id);
+            var result = _runner.Engine(TextWriter.Null).WhichSource(_runner.Folders.Resolve(script, mustExist: true, extension: ".cs"), id);
             // Example: "Polly: nuget.org (pattern \"Poll*\")" followed by the reason on its own
             // line.
             return $"{result.Id}: {(result.Feeds.Count == 0 ? "no feed" : string.Join(", ", result.Feeds))}{(result.Rule is { } rule ? $" (pattern \"{rule}\")" : "")}{Environment.NewLine}{result.Reason}";
@@ -171,7 +171,7 @@ public sealed class ReadTools
     /// script's own folder does, so its nearest config is used.
     /// </summary>
     private string FeedFolder(string? script)
-        => script is null ? _runner.Folders.Roots[0] : Path.GetDirectoryName(_runner.Folders.Resolve(script, mustExist: true, extensions: ".cs"))!;
+        => script is null ? _runner.Folders.Roots[0] : Path.GetDirectoryName(_runner.Folders.Resolve(script, mustExist: true, extension: ".cs"))!;
 
     [McpServerTool(Name = "list_connections", Title = "List database connections", ReadOnly = true, Idempotent = true, OpenWorld = false)]
     [Description("Lists the named database connections saved on this machine: each one's name and kind of database, never its connection string. A script uses one by declaring '#:connection Name' at the top, pinning the database's driver package, and opening it with 'await Db.Name.OpenAsync()' (or, with '#:connection Name efcore' and the EF Core provider, 'Db.Name.CreateContext()'). describe_database shows its tables and columns.")]
@@ -220,7 +220,7 @@ public sealed class ReadTools
             // two follows.
             if (script is not null)
             {
-                text.Append(DescribeModel(_runner.Folders.Resolve(script, mustExist: true, extensions: ".cs"), result.Connection));
+                text.Append(DescribeModel(_runner.Folders.Resolve(script, mustExist: true, extension: ".cs"), result.Connection));
             }
 
             // With a table, only that table is described and the object list is skipped.

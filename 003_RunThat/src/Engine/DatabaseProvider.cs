@@ -115,7 +115,7 @@ public static class DatabaseProviders
     /// each one brings: a provider matches when the script names one of its driver packages,
     /// or else one of the packages that bring its driver in.
     /// </summary>
-    public static IReadOnlyList<(DatabaseProvider Provider, string? ConnectionType)> InScript(IEnumerable<PackageRef> packages)
+    public static IReadOnlyList<(DatabaseProvider Provider, string? Type)> InScript(IEnumerable<PackageRef> packages)
     {
         // Package ids are compared ignoring case, so "npgsql" and "Npgsql" both match; duplicate
         // references collapse into one entry.

@@ -6,6 +6,6 @@ public interface ISchemaModelSource
     /// <summary>The table count limit for an automatically chosen candidate.</summary>
     public const int AutomaticTableLimit = 100;
 
-    /// <summary>The snapshot to merge and the provider it persists to.</summary>
-    (SnapshotConnection Connection, string Provider) Take(string connection, string provider);
+    /// <summary>The model to merge into the snapshot and how fresh the catalog it came from was.</summary>
+    (SnapshotConnection Model, string Freshness) Take(string connection, string? provider);
 }

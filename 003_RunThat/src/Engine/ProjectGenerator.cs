@@ -151,7 +151,8 @@ public static class ProjectGenerator
 			new XElement("EnableDefaultCompileItems", "false"),
 			new XElement("RestorePackagesWithLockFile", "true"),
 			new XElement("NuGetLockFilePath", lockFile),
-			new XElement("NoWarn", "$(NoWarn);CS1591"));
+			new XElement("NoWarn", "$(NoWarn);CS1591"),
+			new XElement("DefineConstants", "$(DefineConstants);RUNTHAT_SCRIPT"));
 
 		foreach (var (name, value) in script.Properties)
 		{

@@ -44,3 +44,11 @@ public sealed record SourceWhichResult(
     IReadOnlyList<string> Feeds,
     string Rule,
     string? Reason);
+
+/// <summary>One package of a script and the feeds it may come from, with why.</summary>
+public sealed record PackageFeeds(
+    string Id,
+    string Version,
+    IReadOnlyList<string> Sources,
+    string? Pattern,
+    string Reason);

@@ -562,6 +562,12 @@ internal static class ResultsChannel
     private static StreamWriter? _writer;
     private static int _nextQuery;
 
+#if RUNTHAT_SCRIPT
+    /// <summary>Starts the channel once, as the script's process starts; runthat's own process never compiles this.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void StartWithScript() => StartFromEnvironment();
+#endif
+
     /// <summary>
     /// Starts the channel when the host named a results file through the
     /// environment variable.
