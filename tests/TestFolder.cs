@@ -31,3 +31,7 @@ public sealed class TestFolder : IDisposable
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
+
+/// <summary>Tests that set the process's environment variables (RUNTHAT_*) run in this collection, one at a time and apart from the rest.</summary>
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public sealed class EnvironmentCollection;
