@@ -49,8 +49,34 @@ internal static partial class ScriptBuild
             snapshot = SchemaSnapshot.Parse(File.ReadAllText(SchemaSnapshot.PathFor(script.Path)), Path.GetFileName(SchemaSnapshot.PathFor(script.Path)));
         }
 
+        snapshot = TakeModels(engine, script, snapshot, frozen);
         var project = ProjectGenerator.Generate(script, engine.Workspace.ProjectDirectoryFor(script.Path), lockFile, snapshot);
         return new PreparedScript(script, project, Workspace.FindNuGetConfig(script.Path));
+    }
+
+    /// <summary>
+    /// Takes a model for each efcore connection the snapshot has none for, saves it beside the script and builds with it;
+    /// a frozen build, or an engine without a model source, refuses with the connections' problems instead.
+    /// </summary>
+    private static SchemaSnapshot? TakeModels(ScriptEngine engine, ParsedScript script, SchemaSnapshot? snapshot, bool frozen)
+    {
+        var missing = TypedConnections.Resolve(script, snapshot).Where(c => c.Mode == ConnectionMode.EfCore && c.Provider is not null
+            && snapshot?.Connections.ContainsKey(c.Name) != true && DatabaseProviders.EfCoreIn(script.Packages, c.Provider) is not null).ToList();
+        if (missing.Count > 0 && (frozen || engine.ModelSource is null))
+        {
+            throw new RunThatException(string.Join(Environment.NewLine, missing.Select(c => c.Problem)));
+        }
+
+        foreach (var connection in missing)
+        {
+            var (model, freshness) = engine.ModelSource!.Take(connection.Name, connection.Provider!.Id);
+            string path = SchemaSnapshot.SaveConnection(script.Path, connection.Name, model);
+            engine.Log.WriteLine($"Took the model of '{connection.Name}' from {freshness} into {Path.GetFileName(path)}.");
+            snapshot ??= new SchemaSnapshot();
+            snapshot.Connections[connection.Name] = model;
+        }
+
+        return snapshot;
     }
 
     /// <summary>Restores the project: a frozen restore in locked mode, any other writing or updating the lock file.</summary>
