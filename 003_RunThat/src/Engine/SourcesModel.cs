@@ -42,8 +42,16 @@ public sealed record SourceWhichResult(
     int Version,
     string Id,
     IReadOnlyList<string> Feeds,
-    string Rule,
+    string? Rule,
     string? Reason);
+
+/// <summary>Whether a feed answers: a folder feed exists, an http(s) feed serves its index. Name is null for a bare URL or folder.</summary>
+public sealed record SourceTestResult(
+    int Version,
+    bool Ok,
+    string? Name,
+    string Url,
+    string Message);
 
 /// <summary>One package of a script and the feeds it may come from, with why.</summary>
 public sealed record PackageFeeds(
