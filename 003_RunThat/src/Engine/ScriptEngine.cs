@@ -66,10 +66,11 @@ public sealed partial class ScriptEngine(TextWriter log)
         return text;
     }
 
-    /// <summary>The script restored and built, ready to run.</summary>
+    /// <summary>The script restored and built, ready to run; an exported copy builds against the lock and snapshot inside it.</summary>
     internal BuiltScript Build(string script, bool frozen)
     {
-        var prepared = ScriptBuild.Prepare(this, script, frozen);
+        var (lockFile, snapshot) = EmbeddedFiles(script);
+        var prepared = ScriptBuild.Prepare(this, script, frozen, lockFile, snapshot);
         ScriptBuild.Restore(this, prepared, frozen);
         ScriptBuild.Compile(prepared);
         return new BuiltScript(prepared, Connections.EnvironmentFor(prepared.Script.Connections, Path.GetFileName(prepared.Script.Path)));

@@ -54,9 +54,9 @@ internal static partial class ScriptBuild
     }
 
     /// <summary>Restores the project: a frozen restore in locked mode, any other writing or updating the lock file.</summary>
-    public static void Restore(ScriptEngine engine, PreparedScript prepared, bool frozen)
+    public static void Restore(ScriptEngine engine, PreparedScript prepared, bool frozen, params string[] extra)
     {
-        List<string> arguments = ["restore", prepared.Project.ProjectPath, "-nologo", "-v", "q"];
+        List<string> arguments = ["restore", prepared.Project.ProjectPath, "-nologo", "-v", "q", .. extra];
         if (frozen) arguments.Add("--locked-mode");
         if (prepared.ConfigFile is not null) arguments.AddRange(["--configfile", prepared.ConfigFile]);
         var result = DotNetCli.Capture(arguments, prepared.Project.ProjectDirectory);
