@@ -10,7 +10,7 @@ public static class DotNetCli
     /// <summary>
     /// Resolved once per process on first use; later PATH or install changes are not seen.
     /// </summary>
-    private static readonly Lazy<DotNetLocation> Location = new(
+    internal static readonly Lazy<DotNetLocation> Location = new(
         () => Locate(
             System.Environment.GetEnvironmentVariable("PATH"),
             System.Environment.GetEnvironmentVariable,
