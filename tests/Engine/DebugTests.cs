@@ -149,7 +149,7 @@ public class DebugTests
     }
 
     /// <summary>The stand-in's build beside this test build: stubs/netcoredbg/bin/&lt;configuration&gt;/net10.0.</summary>
-    private static string StandIn()
+    internal static string StandIn()
     {
         var build = new DirectoryInfo(AppContext.BaseDirectory);
         var repo = build;

@@ -7,13 +7,13 @@ namespace RunThat.Tests.Mcp;
 public class McpToolsTests
 {
     /// <summary>The two tool classes over one runner, as RunThatMcpServer registers them.</summary>
-    private static (ReadTools Read, ChangeTools Change, ToolRunner Runner) Tools(TestFolder folder)
+    internal static (ReadTools Read, ChangeTools Change, ToolRunner Runner) Tools(TestFolder folder)
     {
         var runner = new ToolRunner(new McpSettings { Folders = [Path.Combine(folder.Path, "scripts")], Workspace = folder.Workspace });
         return (new ReadTools(runner), new ChangeTools(runner), runner);
     }
 
-    private static string Text(CallToolResult result) => string.Concat(result.Content.OfType<TextContentBlock>().Select(c => c.Text));
+    internal static string Text(CallToolResult result) => string.Concat(result.Content.OfType<TextContentBlock>().Select(c => c.Text));
 
     [Fact]
     public async Task Scripts_are_listed_read_and_saved_with_their_hash_and_each_call_is_logged()
@@ -44,6 +44,11 @@ public class McpToolsTests
         Assert.EndsWith("error", log[4].Split('\t')[3]);
     }
 
+}
+
+[Collection("Environment")]
+public class McpRunToolsTests
+{
     [Fact]
     public async Task A_locked_script_runs_with_its_exit_code_and_output_and_the_connection_string_masked()
     {
@@ -53,7 +58,7 @@ public class McpToolsTests
             Console.WriteLine("using " + Connections.Get("Vault"));
             return 3;
             """);
-        var (_, change, runner) = Tools(folder);
+        var (_, change, runner) = McpToolsTests.Tools(folder);
         runner.Engine(TextWriter.Null).Connections.Add("Vault", "sqlite", "Data Source=/srv/vault-file.db");
 
         var unlocked = await change.RunScript("secret.cs");
@@ -61,10 +66,26 @@ public class McpToolsTests
         var run = await change.RunScript("secret.cs");
 
         Assert.True(unlocked.IsError);
-        Assert.False(locked.IsError, Text(locked));
-        Assert.False(run.IsError, Text(run));
-        Assert.Contains("Exit code: 3", Text(run));
-        Assert.Contains("using [redacted]", Text(run));
-        Assert.DoesNotContain("vault-file", Text(run));
+        Assert.False(locked.IsError, McpToolsTests.Text(locked));
+        Assert.False(run.IsError, McpToolsTests.Text(run));
+        Assert.Contains("Exit code: 3", McpToolsTests.Text(run));
+        Assert.Contains("using [redacted]", McpToolsTests.Text(run));
+        Assert.DoesNotContain("vault-file", McpToolsTests.Text(run));
+
+        var before = Environment.GetEnvironmentVariable("RUNTHAT_DEBUGGER");
+        Environment.SetEnvironmentVariable("RUNTHAT_DEBUGGER", RunThat.Tests.Engine.DebugTests.StandIn());
+        try
+        {
+            var debug = await change.DebugScript("secret.cs", [2]);
+            Assert.False(debug.IsError, McpToolsTests.Text(debug));
+            using var report = System.Text.Json.JsonDocument.Parse(McpToolsTests.Text(debug));
+            Assert.Equal(3, report.RootElement.GetProperty("exitCode").GetInt32());
+            Assert.Contains("using [redacted]", report.RootElement.GetProperty("output").GetString());
+            Assert.False(report.RootElement.GetProperty("breakpoints")[0].GetProperty("verified").GetBoolean());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RUNTHAT_DEBUGGER", before);
+        }
     }
 }
