@@ -236,17 +236,9 @@ public static class PackageSearch
 
     private static string Range(VersionRange? range) => range is null ? "" : range.OriginalString ?? range.ToNormalizedString();
 
-    /// <summary>The feed as NuGet's client reads it. A relative folder is taken from the folder of the NuGet.Config that added it, as restore takes it.</summary>
-    private static SourceRepository Repository(NuGetSource feed)
-    {
-        string source = feed.Source;
-        if (!Uri.TryCreate(source, UriKind.Absolute, out _) && feed.File is not null)
-        {
-            source = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(feed.File)!, source));
-        }
-
-        return NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(new PackageSource(source, feed.Name));
-    }
+    /// <summary>The feed as NuGet's client reads it.</summary>
+    private static SourceRepository Repository(NuGetSource feed) =>
+        NuGet.Protocol.Core.Types.Repository.Factory.GetCoreV3(new PackageSource(feed.Location, feed.Name));
 
     private static string Reason(Exception e)
     {

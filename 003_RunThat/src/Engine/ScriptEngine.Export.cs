@@ -39,9 +39,11 @@ public sealed partial class ScriptEngine
         var parsed = ScriptParser.ParseFile(script);
         var file = Path.GetFileName(parsed.Path);
         var text = File.ReadAllText(parsed.Path);
-        if (!Step("directives", () => parsed.HasErrors
-            ? throw new RunThatException(string.Join(Environment.NewLine, parsed.Errors.Select(e => $"{file}({e.Line}): {e.Message}")))
-            : ""))
+        if (!Step("directives", () =>
+            {
+                ScriptBuild.Parse(parsed.Path);
+                return "";
+            }))
         {
             return 1;
         }

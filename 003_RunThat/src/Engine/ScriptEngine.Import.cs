@@ -1,3 +1,5 @@
+using NuGet.Versioning;
+
 namespace RunThat.Engine;
 
 public sealed partial class ScriptEngine
@@ -70,19 +72,11 @@ public sealed partial class ScriptEngine
     /// The highest version of the package in the folders (each laid out as NuGet's global packages
     /// folder: lower-case id, then a folder per version), leaving prereleases out unless allowed.
     /// </summary>
-    private static string? HighestLocalVersion(IEnumerable<string> folders, string id, bool prerelease)
-    {
-        var versions = folders.Select(f => Path.Combine(f, id.ToLowerInvariant()))
+    private static string? HighestLocalVersion(IEnumerable<string> folders, string id, bool prerelease) =>
+        folders.Select(f => Path.Combine(f, id.ToLowerInvariant()))
             .Where(Directory.Exists)
             .SelectMany(Directory.EnumerateDirectories)
-            .Select(Path.GetFileName)
-            .Select(v => (Text: v!, Release: v!.Split('+')[0].Split('-', 2)))
-            .Where(v => System.Version.TryParse(v.Release[0], out _) && (prerelease || v.Release.Length == 1));
-        // A release sorts above its prereleases; prerelease labels compare as text.
-        return versions.OrderByDescending(v => System.Version.Parse(v.Release[0]))
-            .ThenBy(v => v.Release.Length)
-            .ThenByDescending(v => v.Release.Length > 1 ? v.Release[1] : "", StringComparer.OrdinalIgnoreCase)
-            .Select(v => v.Text)
-            .FirstOrDefault();
-    }
+            .Select(folder => NuGetVersion.TryParse(Path.GetFileName(folder), out var version) ? version : null)
+            .Where(version => version is not null && (prerelease || !version.IsPrerelease))
+            .Max()?.ToNormalizedString();
 }

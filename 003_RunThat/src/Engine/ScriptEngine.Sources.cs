@@ -142,12 +142,6 @@ public sealed partial class ScriptEngine
     public SourcesChangeResult MapPackage(string script, string pattern, string feed)
     {
         var parsed = ScriptParser.ParseFile(script);
-        int star = pattern.IndexOf('*');
-        if (pattern.Trim().Length == 0 || pattern.Any(char.IsWhiteSpace) || (star >= 0 && star != pattern.Length - 1))
-        {
-            throw new RunThatException($"\"{pattern}\" isn't a packageSourceMapping pattern: use an exact package id, a prefix ending in * (Contoso.*), or * for everything else.");
-        }
-
         var known = KnownFeed(parsed.Path, feed);
         var edit = OpenEdit(parsed.Path, user: false);
         var mapping = Section(edit.Root, "packageSourceMapping");
@@ -228,7 +222,7 @@ public sealed partial class ScriptEngine
         if (!IsHttp(url))
         {
             // A feed's relative folder is relative to the config that adds it; a bare one to here.
-            string folder = feed?.File is { } file ? Path.GetFullPath(url, Path.GetDirectoryName(file)!) : Path.GetFullPath(url);
+            string folder = Path.GetFullPath(feed?.Location ?? url);
             return Directory.Exists(folder)
                 ? new SourceTestResult(1, true, feed?.Name, url, $"the folder {folder} exists{off}")
                 : new SourceTestResult(1, false, feed?.Name, url, feed is null && !nameOrUrl.Contains('/') && !nameOrUrl.Contains('\\')
@@ -275,7 +269,7 @@ public sealed partial class ScriptEngine
         var root = new XElement("configuration", new XElement("packageSources", settings.Sources.Select(s => new XElement("add",
             new XAttribute("key", s.Name),
             // A folder a file above names relative to itself is written out in full, so it names the same folder here.
-            new XAttribute("value", s.File is { } file && !IsHttp(s.Source) && !Path.IsPathRooted(s.Source) ? Path.GetFullPath(s.Source, Path.GetDirectoryName(file)!) : s.Source)))));
+            new XAttribute("value", s.Location)))));
         if (settings.Sources.Any(static s => !s.Enabled))
         {
             root.Add(new XElement("disabledPackageSources", settings.Sources.Where(static s => !s.Enabled)

@@ -42,7 +42,7 @@ public static class CommandCatalog
         new("sources", SourcesJson, "Exit 1 when a package has no feed it can come from."),
         .. new[] { "add", "remove", "enable", "disable", "map", "unmap", "clear-above" }.Select(static action => new CliJsonContract("sources " + action, ChangeJson, ChangeNotes)),
         new("sources which", "{version, id, feeds: [string], rule, reason}", "An empty feeds list means restore will fail for that package."),
-        new("sources test", "{ok, name, url, message}", "Exit 0 whether or not the feed answered: read ok."),
+        new("sources test", "{version, ok, name, url, message}", "Exit 0 whether or not the feed answered: read ok."),
         new("debug", "{version, exitCode, output, outputTruncated, breakpoints: [{line, verified, boundLine, message}], "
             + "hits: [{line, file, stack: [{name, file, line}], locals: [{name, type, value}]}], hitLimitReached, "
             + "error: null or {type, message, file, line, stack, locals}}",

@@ -18,13 +18,8 @@ internal static partial class ScriptBuild
     /// <summary>Parses the script and generates its project; directive errors and, for a frozen build, a missing or different lock refuse it.</summary>
     public static PreparedScript Prepare(ScriptEngine engine, string scriptPath, bool frozen, string? lockFile = null, SchemaSnapshot? snapshot = null)
     {
-        var script = ScriptParser.ParseFile(scriptPath);
+        var script = Parse(scriptPath);
         string file = Path.GetFileName(script.Path);
-        if (script.HasErrors)
-        {
-            throw new RunThatException(string.Join(Environment.NewLine, script.Errors.Select(e => $"{file}({e.Line}): {e.Message}")));
-        }
-
         lockFile ??= ProjectGenerator.LockFilePathFor(script.Path);
         if (frozen)
         {
@@ -77,6 +72,16 @@ internal static partial class ScriptBuild
         }
 
         return snapshot;
+    }
+
+    /// <summary>The parsed script; directive errors refuse it, each as <c>file(line): message</c>.</summary>
+    public static ParsedScript Parse(string scriptPath)
+    {
+        var script = ScriptParser.ParseFile(scriptPath);
+        string file = Path.GetFileName(script.Path);
+        return script.HasErrors
+            ? throw new RunThatException(string.Join(Environment.NewLine, script.Errors.Select(e => $"{file}({e.Line}): {e.Message}")))
+            : script;
     }
 
     /// <summary>Restores the project: a frozen restore in locked mode, any other writing or updating the lock file.</summary>
