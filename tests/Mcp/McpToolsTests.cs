@@ -44,6 +44,20 @@ public class McpToolsTests
         Assert.EndsWith("error", log[4].Split('\t')[3]);
     }
 
+    [Fact]
+    public async Task A_script_listed_from_the_second_folder_is_read_by_the_path_listed()
+    {
+        using var folder = new TestFolder();
+        folder.Write("scripts/report.cs", "");
+        folder.Write("other/outside.cs", "Console.WriteLine(\"outside\");");
+        var runner = new ToolRunner(new McpSettings { Folders = [Path.Combine(folder.Path, "scripts"), Path.Combine(folder.Path, "other")], Workspace = folder.Workspace });
+        var read = new ReadTools(runner);
+
+        var line = Text(await read.ListScripts(default)).Split('\n').Single(l => l.Contains("outside.cs"));
+        var listed = Text(await read.ReadScript(line[2..line.IndexOf(" · ")], default));
+
+        Assert.Contains("Console.WriteLine(\"outside\");", listed);
+    }
 }
 
 [Collection("Environment")]

@@ -52,15 +52,17 @@ public sealed partial class ScriptEngine
         Step("lock", () =>
         {
             var (lockFile, snapshot) = EmbeddedFiles(parsed.Path);
-            prepared = ScriptBuild.Prepare(this, parsed.Path, frozen: true, lockFile, snapshot);
+            var locked = ScriptBuild.Prepare(this, parsed.Path, frozen: true, lockFile, snapshot);
             if (EmbeddedLock.Read(text) is not { } embedded)
             {
-                return $"{Path.GetFileName(prepared.Project.LockFilePath)} matches the script's packages";
+                prepared = locked;
+                return $"{Path.GetFileName(locked.Project.LockFilePath)} matches the script's packages";
             }
 
-            return CopyHash(text, embedded) == embedded.SourceHash
-                ? $"embedded, exported {embedded.ExportedOn} from {embedded.SourceName}, matches the script"
-                : throw new RunThatException($"{file} was changed after it was exported from {embedded.SourceName}, so its embedded lock no longer matches it. Export it again from {embedded.SourceName}.");
+            if (CopyHash(text, embedded) != embedded.SourceHash)
+                throw new RunThatException($"{file} was changed after it was exported from {embedded.SourceName}, so its embedded lock no longer matches it. Export it again from {embedded.SourceName}.");
+            prepared = locked;
+            return $"embedded, exported {embedded.ExportedOn} from {embedded.SourceName}, matches the script";
         });
 
         if (source is not null)

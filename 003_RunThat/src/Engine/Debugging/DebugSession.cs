@@ -114,8 +114,12 @@ internal static class DebugSession
         int? exitCode = null;
         void Send(JsonObject message)
         {
-            message["seq"] = Interlocked.Increment(ref seq);
-            DapStream.Write(output, message);
+            // The same lock DapStream.Write holds, so messages leave in the order of their seq.
+            lock (output)
+            {
+                message["seq"] = ++seq;
+                DapStream.Write(output, message);
+            }
         }
 
         // netcoredbg's events go back on their own thread as they come, while a request waits for its answer.
