@@ -119,7 +119,13 @@ public class ResultsChannelTests
     {
         using var folder = new TestFolder();
         var results = Path.Combine(folder.Path, "results.ndjson");
-        var script = folder.Write("dumps.cs", "new[] { 1, 2, 3 }.Dump(\"numbers\");");
+        // Generic dictionaries, string-keyed or not, and a type nested in a generic one dump too.
+        var script = folder.Write("dumps.cs", """
+            new[] { 1, 2, 3 }.Dump("numbers");
+            var byId = new Dictionary<int, string> { [7] = "seven" }.Dump("by id");
+            new Dictionary<string, int> { ["eight"] = 8 }.Dump("by name");
+            byId.Keys.Dump("ids");
+            """);
         Environment.SetEnvironmentVariable("RUNTHAT_RESULTS_FILE", results);
         try
         {
@@ -131,7 +137,6 @@ public class ResultsChannelTests
         }
 
         var events = File.ReadAllLines(results).Select(l => System.Text.Json.JsonDocument.Parse(l).RootElement.GetProperty("type").GetString()).ToList();
-        Assert.Equal("start", events[0]);
-        Assert.Contains("dump", events);
+        Assert.Equal(["start", "dump", "dump", "dump", "dump"], events);
     }
 }

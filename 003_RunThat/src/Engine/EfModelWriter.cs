@@ -148,8 +148,8 @@ namespace RunThat.Engine
                     // provider's convention.
                     if (reference.ForeignKey.Name.Length > 0)
                         relation += $".HasConstraintName({Literal(reference.ForeignKey.Name)})";
-                    // No cascades from the client: the database's own rules decide what a delete does.
-                    builder.AppendLine(relation + ".OnDelete(DeleteBehavior.ClientSetNull);");
+                    // No cascades or nulling from the client: the database's own rules decide what a delete does.
+                    builder.AppendLine(relation + ".OnDelete(DeleteBehavior.ClientNoAction);");
                 }
                 builder.AppendLine("            });");
             }

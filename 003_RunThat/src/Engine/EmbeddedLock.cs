@@ -49,15 +49,15 @@ public static partial class EmbeddedLock
         // The block takes the script's own line ending: any CRLF in the text makes every added
         // line CRLF, otherwise LF.
         var eol = scriptText.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
-        var sb = new StringBuilder(scriptText);
         if (scriptText.Length > 0 && !scriptText.EndsWith('\n'))
         {
-            sb.Append(eol);
+            scriptText += eol;
         }
 
+        var sb = new StringBuilder(scriptText);
         sb.Append(eol); // the blank divider line, which Strip removes along with the block
-        // The hash covers the script text as passed in, before the block is added, so a reader has
-        // to strip the block before rehashing.
+        // The hash covers the script text as Strip gives it back, ending in a line break, before
+        // the block is added, so a reader has to strip the block before rehashing.
         sb.Append($"{StartPrefix} v1 · exported {exportedOn:yyyy-MM-dd} from {sourceName} · src {SourceHash(scriptText, lockJson, schemaJson)} · don't edit ──").Append(eol);
         foreach (var line in CompactLines(lockJson))
         {

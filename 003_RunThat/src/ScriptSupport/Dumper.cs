@@ -140,7 +140,7 @@ public static class Dumper
         {
             // Non-string keys are shown as their full cell text, not truncated, since Render
             // truncates the row later anyway.
-            return KeyValueTable(dictionary.Cast<DictionaryEntry>()
+            return KeyValueTable(Entries(dictionary)
                 .Select(e => (Cell(e.Key, false), e.Value)));
         }
 
@@ -205,9 +205,22 @@ public static class Dumper
             // Enumerable.All is true for an empty dictionary, so an empty IDictionary is treated
             // as string-keyed and yields an empty Key/Value table.
             case IDictionary dictionary when dictionary.Keys.Cast<object?>().All(k => k is string):
-                return dictionary.Cast<DictionaryEntry>().Select(e => new KeyValuePair<string, object?>((string)e.Key, e.Value));
+                return Entries(dictionary).Select(e => new KeyValuePair<string, object?>((string)e.Key, e.Value));
             default:
                 return null;
+        }
+    }
+
+    /// <summary>
+    /// A dictionary's entries through its own dictionary enumerator: a generic dictionary's plain
+    /// enumeration yields its key/value pairs boxed, not <c>DictionaryEntry</c>.
+    /// </summary>
+    private static IEnumerable<DictionaryEntry> Entries(IDictionary dictionary)
+    {
+        IDictionaryEnumerator entries = dictionary.GetEnumerator();
+        while (entries.MoveNext())
+        {
+            yield return entries.Entry;
         }
     }
 
@@ -513,10 +526,10 @@ public static class Dumper
 
         var args = type.GetGenericArguments().Select(TypeName);
         // ValueTuple<int, string> renders as "(int, string)". Other generics drop the arity
-        // suffix, so List`1 of int becomes "List<int>".
+        // suffix, so List`1 of int becomes "List<int>"; a type nested in a generic one has none.
         return type.FullName?.StartsWith("System.ValueTuple`", StringComparison.Ordinal) == true
             ? "(" + string.Join(", ", args) + ")"
-            : type.Name[..type.Name.IndexOf('`')] + "<" + string.Join(", ", args) + ">";
+            : type.Name.Split('`')[0] + "<" + string.Join(", ", args) + ">";
     }
 }
 
