@@ -51,8 +51,11 @@ public static class RecordWriter
         string name = Identifier(table.Name);
         var builder = new StringBuilder();
 
+        // C# forbids a member named like its enclosing type, so a column that maps to the
+        // record's own name gets a Value suffix.
         var columns = (from c in table.Columns
-                       let property = Identifier(c.Name)
+                       let identifier = Identifier(c.Name)
+                       let property = identifier == name ? identifier + "Value" : identifier
                        let type = CSharpType(c, provider)
                        select (column: c, property, type)).ToList();
 
@@ -88,9 +91,7 @@ public static class RecordWriter
             // Only non-nullable string and byte[] get an initializer, since the nullable forms end
             // in "?" and don't match here.
             var initial = type == "string" ? " = \"\";" : type == "byte[]" ? " = [];" : "";
-            // C# forbids a member named like its enclosing type, so a column that maps to the
-            // record's own name gets a Value suffix.
-            builder.AppendLine($"    public {type} {(property == name ? property + "Value" : property)} {{ get; init; }}{initial} // {string.Join(", ", notes)}");
+            builder.AppendLine($"    public {type} {property} {{ get; init; }}{initial} // {string.Join(", ", notes)}");
         }
         builder.AppendLine("}");
         return builder.ToString();

@@ -91,6 +91,17 @@ public class DbCommandsTests
         Assert.DoesNotContain("not-the-password", output);
     }
 
+    [Fact]
+    public void A_column_named_like_its_table_gets_a_Value_suffix_and_the_AS_hint_that_maps_it()
+    {
+        var status = new DbObjectInfo("main", "status", DbObjectKind.Table, [new ColumnInfo("status", "TEXT", false, false, false)], []);
+
+        var record = RecordWriter.Write(status, "sqlite");
+
+        Assert.Contains("// Column \"status\" isn't a C# name: select it AS StatusValue.", record);
+        Assert.Contains("public string StatusValue { get; init; }", record);
+    }
+
     private static string Name(string provider) => provider switch { "mysql" => "test_mariadb", _ => "test_" + provider };
 
     private static string ConnectionString(string provider) =>
