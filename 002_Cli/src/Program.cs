@@ -106,7 +106,7 @@ internal class Program
                 case "run":
                 {
                     var rest = args.Skip(1).ToList();
-                    var frozen = rest.Remove("--frozen");
+                    var frozen = rest.TakeWhile(static a => a != "--").Contains("--frozen") && rest.Remove("--frozen");
                     if (rest.Count == 0) return Fail("run needs a script, for example: runthat run report.cs");
                     // Rest drops only a leading "--", so `run a.cs -- x` and `run a.cs x` pass the
                     // same arguments to the script.
