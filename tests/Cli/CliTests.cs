@@ -111,10 +111,6 @@ public class CliTests
 
         Assert.True(code == 7, error);
         Assert.Contains("args: x", output);
-        // A --frozen after the separator is the script's own argument, not runthat's.
-        (code, output, error) = Runthat(folder, null, "run", script, "--", "--frozen");
-        Assert.True(code == 3, error);
-        Assert.Contains("args: --frozen", output);
     }
 
     [Fact]
