@@ -7,8 +7,8 @@ namespace RunThat.Tests.Cli;
 /// <summary>Runs the built runthat executable as a user would: arguments, stdin, exit code, stdout and stderr, with the test folder's own runthat home.</summary>
 public class CliTests
 {
-    /// <summary>002_Cli's output for this build configuration, found from the folder that holds runthat.sln.</summary>
-    private static readonly string Executable = Path.Combine(RepositoryRoot(), "002_Cli", "bin",
+    /// <summary>RunThat.Cli's output for this build configuration, found from the folder that holds runthat.sln.</summary>
+    private static readonly string Executable = Path.Combine(RepositoryRoot(), "RunThat.Cli", "bin",
 #if DEBUG
         "Debug",
 #else
