@@ -1,10 +1,3 @@
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
-using MySqlConnector;
-using Npgsql;
-using Oracle.ManagedDataAccess.Client;
-using SqlServerClient = Microsoft.Data.SqlClient.SqlConnection;
-
 namespace RunThat.Database;
 
 /// <summary>The outcome of one connection probe.</summary>

@@ -167,8 +167,7 @@ public static class RecordWriter
                 // whole.
                 if (lower.EndsWith("[]", StringComparison.Ordinal))
                 {
-                    string element = type.Trim();
-                    return BaseType(element[..^2], provider).TrimEnd('?') + "[]";
+                    return BaseType(type.Trim()[..^2], provider).TrimEnd('?') + "[]";
                 }
                 return bare switch
                 {

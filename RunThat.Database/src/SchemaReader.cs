@@ -174,13 +174,13 @@ internal static class SchemaReader
                 var first = rows[0];
                 var refSchema = first.ReferencedSchema ?? Schema;
                 var refTable = first.ReferencedTable ?? "";
-                var columnsOut = rows.Select(r => r.ReferencedColumn).ToList();
+                var referencedColumns = rows.Select(r => r.ReferencedColumn).ToList();
                 // When the catalogue leaves a referenced column unknown, fall back to the
                 // referenced table's primary key.
-                if (columnsOut.Any(r => r is null) && all.TryGetValue((refSchema, refTable), out var target))
-                    columnsOut = target.PrimaryKey.Cast<string?>().ToList();
+                if (referencedColumns.Any(r => r is null) && all.TryGetValue((refSchema, refTable), out var target))
+                    referencedColumns = target.PrimaryKey.Cast<string?>().ToList();
                 return new ForeignKeyInfo(first.Constraint, [.. rows.Select(r => r.Column)],
-                    refSchema, refTable, [.. columnsOut.Select(r => r ?? "")]);
+                    refSchema, refTable, [.. referencedColumns.Select(r => r ?? "")]);
             }).ToList();
 
             return new DbObjectInfo(Schema, Name, Kind, columns, foreignKeys);
