@@ -447,7 +447,7 @@ internal class Program
         var frozen = before.Remove("--frozen");
         var json = before.Remove("--json");
         var dap = before.Remove("--dap");
-        var conditionText = TakeOption(before, "--debugger");
+        var debuggerPath = TakeOption(before, "--debugger");
         var maxHitsText = TakeOption(before, "--max-hits");
 
         var breakpoints = new List<int>();
@@ -462,7 +462,7 @@ internal class Program
 
         // Default cap of 50 recorded hits. On a failed TryParse maxHits becomes 0, but the method
         // returns before it is used.
-        var maxHits = 50;
+        var maxHits = DebugJson.DefaultMaxHits;
         if (maxHitsText is not null && (!int.TryParse(maxHitsText, out maxHits) || maxHits <= 0))
             return Fail("--max-hits needs a number, for example --max-hits 10.");
 
@@ -486,7 +486,7 @@ internal class Program
             // these options don't apply.
             if (json || breakpoints.Count > 0 || maxHitsText is not null)
                 return Fail("--dap can't be combined with --break, --max-hits or --json: the client sets breakpoints itself.");
-            return engine.DebugAdapter(script, scriptArgs, frozen, conditionText, Console.OpenStandardInput(), Console.OpenStandardOutput());
+            return engine.DebugAdapter(script, scriptArgs, frozen, debuggerPath, Console.OpenStandardInput(), Console.OpenStandardOutput());
         }
 
         // With --json no callbacks print while running, so stdout holds only the final JSON
@@ -496,7 +496,7 @@ internal class Program
             static (hit, number) => Console.Out.Write(DebugText.Hit(hit, number)),
             static error => Console.Error.Write(DebugText.Error(error)));
 
-        var options = new DebugOptions(maxHits, conditionText);
+        var options = new DebugOptions(maxHits, debuggerPath);
         var report = engine.Debug(script, scriptArgs, breakpoints, frozen, options, callbacks);
 
         if (json)
