@@ -29,36 +29,36 @@ public sealed class ChangeTools(ToolRunner runner)
         CancellationToken cancellationToken = default)
         => _runner.Invoke("run_script", path, () =>
         {
-            var path2 = _runner.Folders.Resolve(path, mustExist: true, extension: ".cs");
-            var proc = new StringWriter();
+            var full = _runner.Folders.Resolve(path, mustExist: true, extension: ".cs");
+            var messages = new StringWriter();
             var output = new StringWriter();
             var limits = new RunLimits(_runner.Settings.RunTimeout, _runner.Settings.MaxOutputChars);
 
             int code;
             try
             {
-                // frozen: true means the lock is the only source of versions. proc gets the
+                // frozen: true means the lock is the only source of versions. messages gets the
                 // engine's own messages and output gets the script's, so the two are reported
                 // apart below.
-                code = _runner.Engine(proc).Run(path2, args ?? [], frozen: true, output: output, limits: limits);
+                code = _runner.Engine(messages).Run(full, args ?? [], frozen: true, output: output, limits: limits);
             }
             catch (RunThatTimeoutException ex)
             {
                 // Return what the script managed to Dump, so a hang is still debuggable.
-                throw new RunThatException(MaskConnections(path2, ex.Message + Environment.NewLine +
+                throw new RunThatException(MaskConnections(full, ex.Message + Environment.NewLine +
                     "Output before it was stopped:" + Environment.NewLine + Cap(ex.PartialOutput)));
             }
 
             // The reply is the exit code, any engine messages when there are some, then the script
             // output after a fixed separator line.
-            var text = new System.Text.StringBuilder();
+            var text = new StringBuilder();
             text.AppendLine($"Exit code: {code}");
-            var info = proc.ToString().Trim();
+            var info = messages.ToString().Trim();
             if (info.Length > 0) text.AppendLine(info);
             text.AppendLine("── output ──");
             text.Append(output.ToString().TrimEnd());
             // Connection strings in the script are replaced before anything reaches the model.
-            return MaskConnections(path2, text.ToString());
+            return MaskConnections(full, text.ToString());
         }, cancellationToken);
 
     [McpServerTool(Name = "debug_script", Title = "Debug a script", Destructive = true, OpenWorld = true)]
@@ -87,7 +87,7 @@ public sealed class ChangeTools(ToolRunner runner)
             // The pattern match is false for null, so leaving max_hits out is allowed and falls
             // back to 50 below.
             if (max_hits is <= 0) throw new RunThatException("max_hits must be 1 or more.");
-            var options = new DebugOptions(max_hits ?? 50, null, _runner.Settings.RunTimeout, _runner.Settings.MaxOutputChars);
+            var options = new DebugOptions(max_hits ?? DebugJson.DefaultMaxHits, null, _runner.Settings.RunTimeout, _runner.Settings.MaxOutputChars);
             DebugReport report;
             try
             {
