@@ -7,5 +7,5 @@ namespace RunThat.Engine;
 /// </summary>
 public sealed record DebugCallbacks(
     Action<string, bool>? Output = null,                             // (text, isError)
-    Action<DebugHit, int>? Hit = null,                               // hit + assigned id
+    Action<DebugHit, int>? Hit = null,                               // hit + its number
     Action<DebugError>? Error = null);

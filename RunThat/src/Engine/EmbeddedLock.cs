@@ -172,7 +172,7 @@ public static partial class EmbeddedLock
     /// <param name="schemaJson">The schema snapshot JSON to salt in, or null when the script has none.</param>
     public static string SourceHash(string scriptText, string lockJson, string? schemaJson = null)
     {
-        var without = scriptText.Replace("\r\n", "\n", StringComparison.Ordinal);
+        var normalized = scriptText.Replace("\r\n", "\n", StringComparison.Ordinal);
         // A lock that parses to JSON null hashes as an empty string; invalid JSON throws
         // JsonException here, not RunThatException.
         var canonical = JsonNode.Parse(lockJson)?.ToJsonString(Compact) ?? "";
@@ -182,7 +182,7 @@ public static partial class EmbeddedLock
         // The "\0" separators keep script and lock from shifting into one another: moving text
         // across the boundary changes the hashed bytes. Twelve hex digits are the first 48 bits of
         // the digest.
-        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(without + "\0" + canonical + schema)))[..12].ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized + "\0" + canonical + schema)))[..12].ToLowerInvariant();
     }
 
     /// <summary>

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 
-/// <summary>Parsed metadata from a LinqPad <c>.linq</c> or <c>.linq.json</c> query file.</summary>
+/// <summary>Parsed metadata from a LinqPad <c>.linq</c> query file.</summary>
 public sealed record LinqPadQuery(
 	string? Kind,
 	IReadOnlyList<LinqPadPackage> Packages,

@@ -335,7 +335,7 @@ public static class NuGetSources
             foreach (XElement element in root.Element("packageSourceCredentials")?.Elements() ?? [])
             {
                 // The element names are feed names encoded as XML names, so they're decoded back.
-                credentials.Add(XmlConvert.DecodeName(element.Name.LocalName)!);
+                credentials.Add(XmlConvert.DecodeName(element.Name.LocalName));
             }
         }
 

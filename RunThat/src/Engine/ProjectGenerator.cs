@@ -6,7 +6,7 @@ namespace RunThat.Engine;
 /// <summary>
 /// Turns a parsed script into a ready-to-build scratch project: the generated
 /// .csproj, the Dump support file, and the extracted user code. The caller
-/// supplies the directory — keying, caching, and lifecycle are a later concern.
+/// supplies the directory.
 /// </summary>
 public static class ProjectGenerator
 {

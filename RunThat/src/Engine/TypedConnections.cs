@@ -106,7 +106,7 @@ public static class TypedConnections
         if (model is null)
         {
             return Fail($"Connection '{name}' uses EF Core, but {snapshotFile} has no model for it yet. " +
-                         $"`runthat lock {file}` or a run that isn't --frozen takes one (every table and view, up to 100), or pick the tables with " +
+                         $"`runthat lock {file}` or a run that isn't --frozen takes one (every table and view, up to {ISchemaModelSource.AutomaticTableLimit}), or pick the tables with " +
                          $"`runthat db model {name} --script {file} --table <t>...`. Commit {snapshotFile}.");
         }
 

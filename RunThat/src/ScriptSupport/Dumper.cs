@@ -368,7 +368,7 @@ public static class Dumper
         // The driver's SQL type name wins over the CLR name. Numeric alignment still follows the
         // CLR type only.
         return new DumpColumn(record.GetName(i),
-            string.IsNullOrEmpty(sqlType) ? TypeName(type ?? typeof(object)) : sqlType!,
+            string.IsNullOrEmpty(sqlType) ? TypeName(type ?? typeof(object)) : sqlType,
             type is not null && IsNumeric(type));
     }
 
@@ -559,7 +559,7 @@ public static class Dumper
 internal static class ResultsChannel
 {
     /// <summary>Channel format version written in the <c>start</c> event.</summary>
-    public const int Version = 0x1;
+    public const int Version = 1;
 
     /// <summary>The environment variable through which the host names the results file.</summary>
     public const string Variable = "RUNTHAT_RESULTS_FILE";

@@ -163,7 +163,7 @@ internal static class DebugSession
     private static JsonObject Launch(JsonObject arguments, BuiltScript built, IReadOnlyList<string> args, string cwd)
     {
         arguments["program"] = DotNetCli.Location.Value.FileName;
-        arguments["args"] = new JsonArray([built.AssemblyPath, .. args.Select(a => (JsonNode?)a)]);
+        arguments["args"] = new JsonArray([built.AssemblyPath, .. args]);
         arguments["cwd"] = cwd;
         return arguments;
     }
@@ -171,7 +171,7 @@ internal static class DebugSession
     private static JsonObject Breakpoints(string source, IReadOnlyList<int> lines) => new()
     {
         ["source"] = new JsonObject { ["path"] = source },
-        ["breakpoints"] = new JsonArray([.. lines.Select(line => (JsonNode?)new JsonObject { ["line"] = line })])
+        ["breakpoints"] = new JsonArray([.. lines.Select(line => new JsonObject { ["line"] = line })])
     };
 
     /// <summary>A breakpoint as netcoredbg bound it; an unverified one has no bound line.</summary>

@@ -253,9 +253,8 @@ public static class DebuggerLocator
     {
         if (!string.IsNullOrWhiteSpace(explicitPath))
         {
-            string given = InFolderOrFile(explicitPath) ?? throw new RunThatException(
+            return InFolderOrFile(explicitPath) ?? throw new RunThatException(
                 $"netcoredbg wasn't found at {explicitPath}. Pass the path of netcoredbg{(OperatingSystem.IsWindows() ? ".exe" : "")} or the folder that holds it.");
-            return given;
         }
         string? fromEnvironment = Environment.GetEnvironmentVariable(EnvironmentVariable);
         if (!string.IsNullOrEmpty(fromEnvironment))
